@@ -99,7 +99,7 @@ public class SystemRuntimeMeter : EventListener
     protected override void OnEventWritten(EventWrittenEventArgs eventData)
     {
         // early exit if this isn't an system runtime counters event
-        if (!eventData.EventName!.Equals("EventCounters"))
+        if (!eventData.EventName!.Equals("EventCounters") || !eventData.EventSource.Name.Equals(MeterName))
         {
             return;
         }
