@@ -23,7 +23,8 @@ public class SystemRuntimeMeterTests
         return builder.AddInMemoryExporter(_exported).Build();
     }
 
-    // Flushes until the named metric of meter "System.Runtime" is exported, up to 15 s.
+    // Flushes until the named metric of meter "System.Runtime" is exported and "until" holds, up
+    // to 15 s; a garbage collection between flushes keeps the GC counters moving.
     private MetricSnapshot? Poll(MeterProvider provider, string name, Func<MetricSnapshot, bool>? until = null)
     {
         var clock = Stopwatch.StartNew();
