@@ -88,9 +88,10 @@ public class SystemRuntimeMeterTests
         Assert.DoesNotContain(OtherSource.CounterName, _exported.Select(m => m.Name));
     }
 
-    [EventSource(Name = "Cyvatra-Tests-Other")]
+    [EventSource(Name = SourceName)]
     private sealed class OtherSource : EventSource
     {
+        public const string SourceName = "Cyvatra-Tests-Other";
         public const string CounterName = "other-counter";
 
         private readonly PollingCounter _counter;
@@ -110,7 +111,7 @@ public class SystemRuntimeMeterTests
 
         protected override void OnEventSourceCreated(EventSource source)
         {
-            if (source.Name == "Cyvatra-Tests-Other")
+            if (source.Name == OtherSource.SourceName)
             {
                 EnableEvents(source, EventLevel.Verbose, EventKeywords.All,
                     new Dictionary<string, string?> { ["EventCounterIntervalSec"] = "1" });
@@ -119,7 +120,7 @@ public class SystemRuntimeMeterTests
 
         protected override void OnEventWritten(EventWrittenEventArgs eventData)
         {
-            if (eventData.EventSource.Name == "Cyvatra-Tests-Other" && eventData.EventName == "EventCounters")
+            if (eventData.EventSource.Name == OtherSource.SourceName && eventData.EventName == "EventCounters")
             {
                 Interlocked.Increment(ref _payloads);
             }
