@@ -60,21 +60,17 @@ public class SystemRuntimeMeterTests
     public void IncrementingCounterIsExportedAsGrowingTotal()
     {
         using var provider = BuildProvider();
-        long? last = null;
-        int growths = 0;
 
-        // A running total grows at every flush while collections go on; the bare last increment
-        // changes only once a second, so it cannot grow on two flushes in a row.
-        var metric = Poll(provider, "gen-0-gc-count", m =>
-        {
-            long total = m.MetricPoints.Single().GetSumLong();
-            growths = total > last ? growths + 1 : 0;
-            last = total;
-            return growths == 2;
-        });
+        // Poll collects garbage about five times a second: a running total soon passes 15, the
+        // bare last increment of one second does not.
+        var metric = Poll(provider, "gen-0-gc-count", m => m.MetricPoints.Single().GetSumLong() >= 15);
 
         Assert.NotNull(metric);
         Assert.Equal(MetricType.LongSum, metric.MetricType);
+        // The runtime sends an increment once a second, so of three flushes a few milliseconds
+        // apart at most one sees the total change; re-adding the last increment changes it on each.
+        var totals = Enumerable.Range(0, 3).Select(_ => Poll(provider, "gen-0-gc-count")!.MetricPoints.Single().GetSumLong());
+        Assert.True(totals.Distinct().Count() <= 2);
     }
 
     [Fact]

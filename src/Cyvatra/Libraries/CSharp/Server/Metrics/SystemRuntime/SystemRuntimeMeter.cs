@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics.Metrics;
 using System.Diagnostics.Tracing;
@@ -37,12 +38,12 @@ public class SystemRuntimeMeter : EventListener
     /// <summary>
     /// The available counter values (gauges will just have a value reference in this list)
     /// </summary>
-    private readonly Dictionary<string, string> _values;
+    private readonly ConcurrentDictionary<string, string> _values;
 
     /// <summary>
     /// The counter values
     /// </summary>
-    private readonly Dictionary<string, long> _counterValues;
+    private readonly ConcurrentDictionary<string, long> _counterValues;
     
     /// <summary>
     /// Defines an event counter metric value
@@ -71,8 +72,8 @@ public class SystemRuntimeMeter : EventListener
         _meter = new Meter(this._meterName);
         _counters = new Dictionary<string, ObservableCounter<long>>();
         _gauges = new Dictionary<string, ObservableGauge<double>>();
-        _values = new Dictionary<string, string>();
-        _counterValues = new Dictionary<string, long>();
+        _values = new ConcurrentDictionary<string, string>();
+        _counterValues = new ConcurrentDictionary<string, long>();
     }
 
     public string MeterName => _meterName;
@@ -116,6 +117,7 @@ public class SystemRuntimeMeter : EventListener
             switch (metric.MetricType)
             {
                 case MetricTypes.Counter:
+                    IncrementCount(metric.Name!, value => ParseToLong(value));
                     AddCounter(metric);
                     break;
                 case MetricTypes.Gauge:
@@ -187,14 +189,14 @@ public class SystemRuntimeMeter : EventListener
             return;
         }
 
-        // The callback runs on collection, not per event; each collection adds the last stored
-        // increment once more, so the total depends on how often collection runs.
+        // The callback runs on collection, not per event; it reports the total that each event's
+        // increment was added to, so the total does not depend on how often collection runs.
         var counter = _meter.CreateObservableCounter
             (
                 name: data.Name!, 
                 observeValue: () => 
                 (
-                    IncrementCount(data.Name!, value => ParseToLong(value))
+                    _counterValues[data.Name!]
                 ),
                 unit: data.DisplayUnits,
                 description: null
@@ -236,8 +238,8 @@ public class SystemRuntimeMeter : EventListener
         // check for key in dictionary and init to zero if not
         if (!_counterValues.ContainsKey(key))
         {
-            // A new key starts at zero, so the first observation returns just the current
-            // increment, e.g. 0 + 3 = 3, then 3 + 3 = 6.
+            // A new key starts at zero, so the first event's increment is the total, e.g. 0 + 3 = 3,
+            // then 3 + 2 = 5 on the next event.
             _counterValues[key] = 0;
         }
 
