@@ -117,7 +117,7 @@ public class SystemRuntimeMeter : EventListener
             switch (metric.MetricType)
             {
                 case MetricTypes.Counter:
-                    IncrementCount(metric.Name!, value => ParseToLong(value));
+                    IncrementCount(metric.Name!, counterName => ParseToLong(counterName));
                     AddCounter(metric);
                     break;
                 case MetricTypes.Gauge:
@@ -145,9 +145,9 @@ public class SystemRuntimeMeter : EventListener
         string counterDisplayUnits = string.Empty;
         MetricTypes metricType = MetricTypes.Counter;
             
-        if (eventPayload.TryGetValue("Name", out object? displayValue))
+        if (eventPayload.TryGetValue("Name", out object? name))
         {
-            counterName = displayValue.ToString();
+            counterName = name.ToString();
         }
 
         // Increment is checked after Mean, so a payload carrying both is treated as a counter. A
@@ -164,9 +164,9 @@ public class SystemRuntimeMeter : EventListener
             metricType = MetricTypes.Counter;
         }
 
-        if (eventPayload.TryGetValue("DisplayUnits", out object? counterValue2))
+        if (eventPayload.TryGetValue("DisplayUnits", out object? displayUnits))
         {
-            counterDisplayUnits = counterValue2.ToString();
+            counterDisplayUnits = displayUnits.ToString();
         }
 
         return new CounterData
