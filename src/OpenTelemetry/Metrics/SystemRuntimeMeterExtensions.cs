@@ -9,7 +9,6 @@ public static class SystemRuntimeMeterExtensions
         // Constructing the meter starts the listener, so runtime events are captured from here on;
         // the instance is not stored or disposed.
         var runtimeInstrumentation = new SystemRuntimeMeter();
-        var names = new[] {runtimeInstrumentation.MeterName};
-        builder.AddMeter(names);
+        builder.AddMeter(runtimeInstrumentation.MeterName);
     }
 }
